@@ -23,6 +23,12 @@ namespace PTZDeviceConsole
         {
             JObject data;
 
+            // Chrome passes arguments of its own, so only the exact word starts the keyboard driver.
+            if (Array.IndexOf(args, "--console") >= 0)
+            {
+                Program.ReadConsole();
+            }
+
             while ( (data = Program.MaybeFasterRead()) != null)
             {
                 // Process the JSON given
