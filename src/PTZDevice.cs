@@ -100,8 +100,7 @@ namespace PTZ
 
         public int ZoomOut(int increment)
         {
-            Add(CameraControlProperty.Zoom, -increment, false);
-            return Value(CameraControlProperty.Zoom);
+            return ZoomIn(-increment);
         }
 
         public void StopMove()
