@@ -366,27 +366,24 @@ namespace PTZDeviceConsole
 
         private static string ReadMessage(Stream stdin, int messageLength)
         {
-            var message = new StringBuilder();
-            // The buffer never exceeds 4096 chars. For example, a length of 10000 is read as 4096
+            var message = new MemoryStream();
+            // The buffer never exceeds 4096 bytes. For example, a length of 10000 is read as 4096
             // + 4096 + 1808.
-            var chunk = new char[Math.Min(messageLength, 4096)];
+            var chunk = new byte[Math.Min(messageLength, 4096)];
 
-            using (var reader = new StreamReader(stdin))
+            // The count is in bytes, as the prefix is, and only those bytes are taken from stdin,
+            // so the next request stays in place. The loop also stops early when stdin ends.
+            while (message.Length < messageLength)
             {
-                // The count is in decoded chars, and the loop also stops early when Peek reports
-                // no more input.
-                while (message.Length < messageLength && reader.Peek() >= 0)
+                int read = stdin.Read(chunk, 0, (int)Math.Min(chunk.Length, messageLength - message.Length));
+                if (read <= 0)
                 {
-                    int read = reader.Read(chunk, 0, Math.Min(chunk.Length, messageLength - message.Length));
-                    if (read <= 0)
-                    {
-                        break;
-                    }
-                    message.Append(chunk, 0, read);
+                    break;
                 }
+                message.Write(chunk, 0, read);
             }
 
-            return message.ToString();
+            return Encoding.UTF8.GetString(message.ToArray());
         }
 
         public static void Write(JToken data)

@@ -28,19 +28,37 @@ namespace PTZDeviceConsole.Tests
 
         public JsonNode Send(string json)
         {
-            Frame(Encoding.UTF8.GetBytes(json));
+            return SendTogether(json)[0];
+        }
+
+        /// <summary>
+        /// Writes the requests back to back in one write and reads a reply for each.
+        /// </summary>
+        public JsonNode[] SendTogether(params string[] requests)
+        {
+            var frames = new MemoryStream();
+            foreach (string json in requests)
+            {
+                byte[] body = Encoding.UTF8.GetBytes(json);
+                frames.Write(BitConverter.GetBytes(body.Length));
+                frames.Write(body);
+            }
+            Write(frames.ToArray());
             Stream stdout = process.StandardOutput.BaseStream;
-            var reply = Task.Run(() =>
+            var replies = Task.Run(() => requests.Select(json =>
             {
                 var length = new byte[4];
                 stdout.ReadExactly(length);
                 var body = new byte[BitConverter.ToInt32(length)];
                 stdout.ReadExactly(body);
                 return JsonNode.Parse(body)!;
-            });
-            Assert.True(reply.Wait(20000), "no reply to " + json);
-            Assert.Equal("1.4.2", (string)reply.Result["appVersion"]);
-            return reply.Result;
+            }).ToArray());
+            Assert.True(replies.Wait(20000), "no reply to " + string.Join(" ", requests));
+            foreach (JsonNode reply in replies.Result)
+            {
+                Assert.Equal("1.4.2", (string)reply["appVersion"]);
+            }
+            return replies.Result;
         }
 
         public string Message(string json, string messageType)
@@ -55,18 +73,17 @@ namespace PTZDeviceConsole.Tests
         /// </summary>
         public string Stop()
         {
-            Frame(new byte[0], -1);
+            Write(BitConverter.GetBytes(-1));
             Assert.True(process.WaitForExit(20000));
             process.WaitForExit();
             Assert.Equal(0, process.ExitCode);
             return errors.ToString().Replace("\r", "");
         }
 
-        private void Frame(byte[] body, int? length = null)
+        private void Write(byte[] bytes)
         {
             Stream stdin = process.StandardInput.BaseStream;
-            stdin.Write(BitConverter.GetBytes(length ?? body.Length));
-            stdin.Write(body);
+            stdin.Write(bytes);
             stdin.Flush();
         }
     }

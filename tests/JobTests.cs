@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace PTZDeviceConsole.Tests
@@ -17,6 +18,10 @@ namespace PTZDeviceConsole.Tests
             Assert.Equal("PONG", host.Message("""{"command":"PING"}""", Pong));
             Assert.Equal("Kamera für Flur ✓", host.Message("""{"command":"CONNECT","deviceLabel":"Kamera für Flur ✓"}""", "status"));
             Assert.Equal("PONG", host.Message("""{"command":"PING"}""", Pong));
+            // Chrome may write the next request before the last one is read.
+            JsonNode[] replies = host.SendTogether("""{"command":"CONNECT","deviceLabel":"Kamera für Flur ✓"}""", """{"command":"PING"}""");
+            Assert.Equal("Kamera für Flur ✓", (string)replies[0]["message"]);
+            Assert.Equal("PONG", (string)replies[1]["message"]);
             Assert.Equal("", host.Stop());
         }
 
