@@ -299,14 +299,12 @@ namespace PTZDeviceConsole
                 // Zoom goes straight to the device with an increment rather than through
                 // MoveCamera with a duration, and it reports the value ZoomIn returns.
                 case "RUN_ZOOMIN":
-                    int increment = Program.MovementIncrement(data);
-                    deviceEffectiveZoomIncrement = PTZDevice.GetDevice(cameraLabel).ZoomIn(increment);
+                    deviceEffectiveZoomIncrement = PTZDevice.GetDevice(cameraLabel).ZoomIn(Program.MovementIncrement(data));
                     return new JObject(new JProperty("message", deviceEffectiveZoomIncrement.ToString()),
                                 new JProperty("messageType", "movementResult"),
                                 new JProperty("appVersion", Program.appVersion));
                 case "RUN_ZOOMOUT":
-                    int increment2 = Program.MovementIncrement(data);
-                    deviceEffectiveZoom = PTZDevice.GetDevice(cameraLabel).ZoomOut(increment2);
+                    deviceEffectiveZoom = PTZDevice.GetDevice(cameraLabel).ZoomOut(Program.MovementIncrement(data));
                     return new JObject(new JProperty("message", deviceEffectiveZoom.ToString()),
                                 new JProperty("messageType", "movementResult"),
                                 new JProperty("appVersion", Program.appVersion));
